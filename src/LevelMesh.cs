@@ -978,9 +978,9 @@ internal static class LevelMesh
             for (int i = 0; i < n; i++) { sx += poly[i].x; sy += poly[i].y; sz += poly[i].z; }
             // The area is looked up at the average of the corners; pieces of left-out floor get
             // none.
-            int at = _inIsland ? -1 : _grid.AreaAt(sx / n, sy / n, sz / n, includeLit: true, slack: 2.5f);
+            int at = _inIsland ? -1 : _grid.AreaAt(sx / n, sy / n, sz / n, count: true, reach: 2.5f);
             // Not found close by: asked again, further out.
-            if (at < 0 && !_inIsland) at = _grid.AreaAt(sx / n, sy / n, sz / n, includeLit: false, slack: 7f);
+            if (at < 0 && !_inIsland) at = _grid.AreaAt(sx / n, sy / n, sz / n, count: false, reach: 7f);
             _pieces++;
             if (at < 0) _piecesNone++;
             else { MidX[at] += sx / n; MidY[at] += sy / n; MidZ[at] += sz / n; MidN[at]++; }

@@ -549,9 +549,9 @@ internal static class Scene
                 case Things.Kind.Item:
 
                     colour =
-                        t.Style == eNavMarkerStyle.PlayerPingHealth ? Health :
-                        t.Style == eNavMarkerStyle.PlayerPingAmmo ? Ammo :
-                        t.Style == eNavMarkerStyle.PlayerPingToolRefill ? Tool :
+                        t.Style == eNavMarkerStyle.Resource_health ? Health :
+                        t.Style == eNavMarkerStyle.Resource_ammo ? Ammo :
+                        t.Style == eNavMarkerStyle.KeyItem_Plant ? Tool :
                         Loot;
                     // White square under a 0.7 coloured square, the same rim pattern used for log
                     // terminals.
@@ -560,7 +560,7 @@ internal static class Scene
 
                     break;
                 case Things.Kind.Spot:
-                    colour = t.Style == eNavMarkerStyle.PlayerPingEnemy ? Enemy : Full;
+                    colour = t.Style == eNavMarkerStyle.Enemy_Marker_Ping ? Enemy : Full;
                     Put(cmd, props, Gpu.Square, At(t.Pos.x, t.Pos.y, t.Pos.z, Diagonal, mark * 0.9f, 1f, mark * 0.9f), colour, Gpu.Mark);
                     break;
                 // Kinds with no shape here, such as ladders and vents under Everything, get
@@ -783,7 +783,7 @@ internal static class Scene
         var all = Settings.Reveal == Reveal.Whole;
         for (var i = 0; i < LevelMesh.Areas.Count; i++)
         {
-            if (!all && Explored.StateOf(i) != State.Explored)
+            if (!all && Explored.StateOf(i) != Explored.State.Explored)
             {
                 continue;
             }

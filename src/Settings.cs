@@ -24,7 +24,7 @@ internal static class Settings
     private static ConfigEntry<bool> _minimap = null!;
     private static ConfigEntry<bool> _terminals = null!;
     private static ConfigEntry<bool> _turn = null!, _doors = null!, _containers = null!;
-    private static ConfigEntry<bool> _names = null!, _replace = null!;
+    private static ConfigEntry<bool> _names = null!, _replace = null!, _inaccessible = null!;
     private static ConfigEntry<KeyCode> _zoomIn = null!, _zoomOut = null!;
     private static ConfigEntry<Reveal> _reveal = null!;
     private static ConfigEntry<Corner> _corner = null!;
@@ -39,6 +39,7 @@ internal static class Settings
     public static bool Names { get => _names.Value; set => _names.Value = value; }
     public static bool ReplaceMap { get => _replace.Value; set => _replace.Value = value; }
     public static bool Turn => _turn.Value;
+    public static bool Inaccessible => _inaccessible.Value;
     public static KeyCode ZoomInKey => _zoomIn.Value;
     public static KeyCode ZoomOutKey => _zoomOut.Value;
     // How steeply the opened map looks at the level, below the horizontal, in [30, 90].
@@ -73,6 +74,8 @@ internal static class Settings
         Migrate(config);
         _names = config.Bind("Minimap", "Player names", true,
             "Each player's name above its arrow on your minimap; a player outside the picture has an arrow at its rim with the name and how far.");
+        _inaccessible = config.Bind("Minimap", "Inaccessible places", false,
+            "The floors of places no player can reach (vents, pieces of the level apart from the rest) drawn too.");
         _turn = config.Bind("Minimap", "Turn with view", true,
             "The minimap turns with your view, ahead always up. Off: north always up.");
         _corner = config.Bind("Minimap", "Corner", Corner.MidRight,
@@ -180,3 +183,10 @@ internal static class Settings
         $"names {(Names ? "on" : "off")}, zoom keys {ZoomInKey}/{ZoomOutKey}, the game's map {(ReplaceMap ? "replaced" : "kept")} (tilt {MapTilt:0}), {(Turn ? "turned with the view" : "north up")}, " +
         $"{Corner}, size {Size:0.##}, {Detail} px, {Range:0.#} m across, tilt {Tilt:0} degrees, cut {Cut:0.#} m above the feet";
 }
+
+// How much of the level the map shows: None only the floor explored, Explored the areas a player
+// of the team has stood in, Next those and the areas behind their doors, Whole all of it.
+internal enum Reveal { Explored, Next, Whole, None }
+
+// Where the minimap sits on each player's screen.
+internal enum Corner { MidRight, TopRight, BottomRight, BottomLeft, MidLeft }

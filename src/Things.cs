@@ -20,14 +20,14 @@ internal static class Things
 {
     public enum Kind
     {
-        Door, Locker, Box, Terminal, Ladder, Sign, Disinfection, Generator, BulkheadDc, Ping, Item, Spot
+        Door, Locker, Box, Terminal, Ladder, Sign, Disinfection, Generator, BulkheadDc, Ping, Item, Spot, Vent
     }
 
     /// <summary>
     /// Must equal the number of Kind values, because Sampled and Describe's counts are indexed by
     /// (int)Kind.
     /// </summary>
-    private const int Kinds = 12;
+    private const int Kinds = 13;
 
     public sealed class Thing
     {
@@ -41,9 +41,16 @@ internal static class Things
         public LG_SecurityDoor Secure;
         public eCM_GuiObjectStatus Status;
         public bool Shown;
-        public bool Open, Dim, Locked, Big, Gone, Pinged;
+        // Found: pinged by a player, so shown whatever its setting; Fake: kept but never drawn
+        public bool Open, Dim, Locked, Big, Gone, Found, Fake;
+        // what a door needs: its key, the generator powering it, its bulkhead controller, a lock
+        // with no key, its alarm and whether that is loud
+        public string KeyName, PowerName, DcName, AlarmName;
+        public bool NoKey, AlarmLoud;
+        public string Needs => Scene.NeedsLine(this);
         // a terminal holding a log LogTracker still needs
         public bool Log;
+        public Color LogColour;
         public eNavMarkerStyle Style;
         public ItemInLevel Item;
         public float Until;
@@ -288,7 +295,7 @@ internal static class Things
             // The floor of the area it was found in, rather than the map data's height, which is a
             // little off the floor sometimes; its own height where no area was found or that floor
             // is more than 3.5 m away.
-            t.Floor = t.AreaA >= 0 || t.AreaB >= 0 ? AreaGrid.FoundY : t.Pos.y;
+            t.Floor = t.AreaA >= 0 || t.AreaB >= 0 ? AreaGrid.Found : t.Pos.y;
             // For example, a floor found at 0 with a map height of 0.4 gives 0. A floor found at 4
             // with a height of 0 keeps 0.
             if (Math.Abs(t.Floor - t.Pos.y) > 3.5f)
@@ -361,7 +368,7 @@ internal static class Things
                     Name = Clean(data != null ? (data.HasLocatorID ? data.LocatorKey : data.name) : "")
                 };
                 nm.AreaA = AreaGrid.AreaNear(nm.Pos);
-                nm.Floor = nm.AreaA >= 0 && Math.Abs(AreaGrid.FoundY - nm.Pos.y) < 3.5f ? AreaGrid.FoundY : nm.Pos.y;
+                nm.Floor = nm.AreaA >= 0 && Math.Abs(AreaGrid.Found - nm.Pos.y) < 3.5f ? AreaGrid.Found : nm.Pos.y;
                 All.Add(nm);
                 ById[kv.Key] = nm;
                 Plugin.L.LogInfo($"things: a new icon on the game's map: '{nm.Name}' ({nm.Status}) at {nm.Pos.x:0},{nm.Pos.y:0.0},{nm.Pos.z:0}");
@@ -385,13 +392,13 @@ internal static class Things
             var st = t.Status;
             var don = st != eCM_GuiObjectStatus.None;
 
-            var explored = Explored.StateOf(t.AreaA) == Explored.State.Unreached
+            var explored = Explored.StateOf(t.AreaA) == Explored.State.Explored
                            || (t.AreaB >= 0 && Explored.StateOf(t.AreaB) == Explored.State.Explored);
 
             // A terminal holding a log LogTracker still needs, while LogTracker is linked: shown from then on.
             if (t.Kind == Kind.Terminal)
             {
-                var hasLog = linked && LogTerminals.OnMap(t.Id);
+                var hasLog = linked && LogTerminals.OnMap(t.Id, out t.LogColour);
                 // Logged only when the state changes, and at most forty times.
                 if (hasLog != t.Log)
                 {
@@ -404,7 +411,7 @@ internal static class Things
             // An icon the game added shows only while it has a status. Other things also show once
             // their area qualifies, the whole level is revealed, a player pinged them, or they
             // hold a needed log.
-            t.Shown = t.Kind == Kind.Ping ? don : don || explored || whole || t.Pinged || t.Log;
+            t.Shown = t.Kind == Kind.Ping ? don : don || explored || whole || t.Found || t.Log;
             t.Dim = st == eCM_GuiObjectStatus.Inactive || st == eCM_GuiObjectStatus.Complete || st == eCM_GuiObjectStatus.DoorDestroyed;
             if (t.Kind == Kind.Door)
             {
@@ -595,7 +602,7 @@ internal static class Things
         if (best == null)
             return $"no {kind} of the game's map within {reach:0} m";
         var was = best.Shown;
-        best.Pinged = true;
+        best.Found = true;
         // A destroyed thing is not shown by a ping, though it is still marked as pinged.
         best.Shown = !best.Gone;
         return was
@@ -676,7 +683,7 @@ internal static class Things
             Until = found != null ? 0 : now + 180f
         };
         shown.AreaA = AreaGrid.AreaNear(where);
-        shown.Floor = shown.AreaA >= 0 && Math.Abs(AreaGrid.FoundY - where.y) < 3.5f ? AreaGrid.FoundY : where.y;
+        shown.Floor = shown.AreaA >= 0 && Math.Abs(AreaGrid.Found - where.y) < 3.5f ? AreaGrid.Found : where.y;
         All.Add(shown);
         return $"'{name}' marked{(found != null ? " until it is picked up" : " for three minutes (no item found there)")}";
     }

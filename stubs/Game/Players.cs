@@ -12,7 +12,6 @@ public static class GameStateManager { public static eGameStateName CurrentState
 public static class FocusStateManager { public static eFocusState CurrentState { get; set; } }
 public static class PlayerChatManager { public static bool InChatMode { get; set; } }
 
-public sealed class Camera : Behaviour { }
 public sealed class UI_CellUICanvas : MonoBehaviour { public Camera m_UICamera; }
 public sealed class GuiLayerBase : MonoBehaviour { public UI_CellUICanvas m_cellUICanvas; }
 public sealed class MainMenuGuiLayer : MonoBehaviour

@@ -147,6 +147,25 @@ namespace UnityEngine
         public MonoBehaviour(IntPtr pointer) : base(pointer) { }
     }
 
+    public struct Ray
+    {
+        public Vector3 origin, direction;
+        public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
+    }
+
+    /// <summary>a perspective camera at its transform, looking along its forward; it renders nothing.</summary>
+    public sealed class Camera : Behaviour
+    {
+        public float fieldOfView = 60f, aspect = 16f / 9f;
+        // A viewport point (0..1 each way) as a ray from the camera through it.
+        public Ray ViewportPointToRay(Vector3 p)
+        {
+            float h = MathF.Tan(fieldOfView * Mathf.Deg2Rad * 0.5f), w = h * aspect;
+            var t = transform;
+            return new Ray(t.position, t.forward + t.right * ((p.x * 2 - 1) * w) + t.up * ((p.y * 2 - 1) * h));
+        }
+    }
+
     public class Transform : Component
     {
         internal readonly List<Transform> Children = new();

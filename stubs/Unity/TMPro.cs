@@ -17,8 +17,19 @@ namespace TMPro
         public bool enableAutoSizing { get; set; }
         public TextOverflowModes overflowMode { get; set; }
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.Left;
+        public TMP_FontAsset font { get; set; } = new();
         public RectTransform rectTransform => transform as RectTransform;
+        // Measured as a fixed-width face: half the size a character, the size a line; rich-text
+        // tags take no room.
+        public Vector2 GetPreferredValues(string s)
+        {
+            var lines = System.Text.RegularExpressions.Regex.Replace(s ?? "", "<[^>]*>", "").Split('\n');
+            int widest = 0;
+            foreach (var l in lines) widest = System.Math.Max(widest, l.Length);
+            return new Vector2(widest * fontSize * 0.5f, lines.Length * fontSize);
+        }
     }
 
     public class TextMeshPro : TMP_Text { }
+    public sealed class TMP_FontAsset { }
 }
