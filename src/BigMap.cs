@@ -302,6 +302,52 @@ static partial class BigMap
         if (_fitSaid++ < 4) Plugin.L.LogInfo($"map page: the picture made {w:0} x {h:0} of the page's measure, as much as its camera shows (screen {Screen.width} x {Screen.height})");
     }
 
+    /// <summary>The picture made in the holder's place when it is missing or the holder is another, and its texture
+    /// at the screen's size; false while the page has no text to take a face from.</summary>
+    static bool Ready(CM_PageMap page, GameObject holder)
+    {
+        if (_root == null || _root.WasCollected || _holder != holder.Pointer)
+        {
+            var font = page.GetComponentInChildren<TMPro.TextMeshPro>(true);
+            if (font == null) { return false; }
+            var layer = page.gameObject.layer;
+            _root = new GameObject("3DMap map") { layer = layer };
+            _root.transform.SetParent(holder.transform.parent, false);
+            _root.transform.localPosition = holder.transform.localPosition;
+            var back = new GameObject("backdrop") { layer = layer };
+            back.transform.SetParent(_root.transform, false);
+            back.AddComponent<MeshFilter>().sharedMesh = Gpu.Quad;
+            _backdrop = Gpu.Tint(Backdrop);
+            back.AddComponent<MeshRenderer>().sharedMaterial = _backdrop;
+            _back = back.transform;
+            var quad = new GameObject("picture") { layer = layer };
+            quad.transform.SetParent(_root.transform, false);
+            _soft = quad.AddComponent<MeshFilter>();
+            _quad = quad.AddComponent<MeshRenderer>();
+            _quad.sortingOrder = 1;
+            var names = new GameObject("names") { layer = layer };
+            names.transform.SetParent(_root.transform, false);
+            _labels = new Labels(font, names.transform, 0, 2);
+            _cmd ??= new CommandBuffer { name = "3DMap map" };
+            _props ??= new MaterialPropertyBlock();
+            _holder = holder.Pointer;
+            // Fit sizes the new picture.
+            _w = _h = 0;
+            _texW = 0;
+        }
+        if (_texW != Screen.width || _texH != Screen.height || _picture == null || _picture.WasCollected)
+        {
+            if (_picture != null && !_picture.WasCollected) { _picture.Release(); Object.Destroy(_picture); }
+            _texW = Screen.width;
+            _texH = Screen.height;
+            _picture = new RenderTexture(_texW, _texH, 24, RenderTextureFormat.ARGB32) { name = "3DMap map", hideFlags = HideFlags.HideAndDontSave };
+            _picture.Create();
+            _show = Gpu.Show(_picture);
+            _quad.sharedMaterial = _show;
+        }
+        return true;
+    }
+
     /// <summary>The picture drawn around the place the flat map shows under the page's middle, and its texts put over it.</summary>
     static void Draw(CM_PageMap page, GameObject holder, PlayerAgent viewer)
     {
@@ -488,6 +534,33 @@ static partial class BigMap
         // "label[N]".
         return cut is > 0 and var c && open >= c && close > open
             ? $"{label}{like.Substring(c, open + 1 - c)}{key}{like.Substring(close)}" : $"{label}[{key}]";
+    }
+
+    /// <summary>The switch on the map page while the 3D map can run: a copy of one of the page's items, its text
+    /// naming the other map and the key (N) that flips the setting.</summary>
+    static void Switch(CM_PageMap page, bool run)
+    {
+        try
+        {
+            if (_switch == null || _switch.WasCollected || _switchOf != page.Pointer)
+            {
+                var like = page.GetComponentInChildren<CM_Item>(true);
+                if (like == null) { return; }
+                _switch = Object.Instantiate(like.gameObject, like.transform.parent).GetComponent<CM_Item>();
+                _switch.gameObject.name = "3DMap switch";
+                _switchOf = page.Pointer;
+                _switchText = like.Text;
+            }
+            if (_switch.gameObject.activeSelf != run) { _switch.gameObject.SetActive(run); }
+            if (!run) { return; }
+            if (Input.GetKeyDown(KeyCode.N)) { Flip("the N key"); }
+            var text = Text(_switchText, Settings.ReplaceMap ? "Flat map" : "3D map", "N");
+            if (_switch.Text != text) { _switch.SetText(text); }
+        }
+        catch (System.Exception e)
+        {
+            if (_switchErrors++ < 5) Plugin.L.LogError($"map page: its switch: {e.Message}");
+        }
     }
 
     /// <summary>Once a frame at most.</summary>

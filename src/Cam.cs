@@ -10,6 +10,7 @@ internal struct Cam
     public Matrix4x4 View, Proj, Above, Whole, Flat;
     public Vector3 Look;               // where it points
     public float FloorY;               // the floor it is taken from, in metres
+    public float CutY;                 // the height above which the level is cut away
     public float Range;                // metres across
     public float Aspect;
     public float MarkPart;             // the mark's size as a part of Range
@@ -42,7 +43,7 @@ internal struct Cam
         float fade = Math.Clamp(distance * .3f, 6f, round ? 12f : 40f);
         return new Cam
         {
-            View = view, Whole = proj, Flat = proj * view, Look = look, FloorY = floorY, Range = range,
+            View = view, Whole = proj, Flat = proj * view, Look = look, FloorY = floorY, CutY = cutAt.y, Range = range,
             Aspect = aspect, Round = round, MarkPart = markPart,
             Proj = Gpu.Cut(proj, view, cutAt, Vector3.down),
             Above = Gpu.Above(proj, view, cutAt, Vector3.up, distance, fade),

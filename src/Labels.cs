@@ -59,7 +59,7 @@ internal sealed class Labels
 
 	public void Begin() { _used = 0; }
 
-	public void Put(string text, float x, float y, Color colour, float size, bool plate)
+	public void Put(string text, float x, float y, Color colour, float size, bool plate = false)
 	{
 		// At most 96 labels are drawn a frame; later calls are dropped without notice, so the pool
 		// never grows past 96.

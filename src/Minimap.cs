@@ -308,5 +308,28 @@ internal sealed partial class Minimap
         else if (_tags.Count == 0) _tagsSaid = "";
     }
 
+    /// <summary>Made when missing or when its HUD changed, its picture again when Settings.Detail did; false while
+    /// the HUD has no text to take a face from.</summary>
+    private bool Ready(UnityEngine.Transform hud)
+    {
+        if (_root == null || _root.WasCollected || _parent != hud || _layer != hud.gameObject.layer) Make(hud);
+        if (_root == null) return false;
+        if (_shownDetail != Settings.Detail) MakePicture();
+        return _picture != null;
+    }
+
+    /// <summary>The heading under the disc: the zone and area she is in, and with Terminals on, that area's terminals.</summary>
+    private void Label(PlayerAgent viewer)
+    {
+        var text = Explored.Name(viewer.CourseNode);
+        var area = LevelMesh.IndexOf(viewer.CourseNode?.m_area);
+        if (Settings.Terminals && area >= 0)
+            foreach (var t in Things.All)
+                if (t.Kind == Things.Kind.Terminal && t.AreaA == area && t.Name.Length > 0) text += "\n" + t.Name;
+        if (text == _labelText) return;
+        _labelText = text;
+        _label!.text = text;
+    }
+
     private static readonly Color Nothing = new(0, 0, 0, 0);
 }
