@@ -34,7 +34,7 @@ namespace UnityEngine
         public static void Destroy(Object o)
         {
             if (o is null || o.Destroyed) return;
-            if (o is GameObject go) { foreach (var c in go.Components.ToArray()) Destroy(c); foreach (var t in go.transform.Children.ToArray()) Destroy(t.gameObject); go.transform.SetParent(null); Scene.Live.Remove(go); }
+            if (o is GameObject go) { foreach (var t in go.transform.Children.ToArray()) Destroy(t.gameObject); go.transform.SetParent(null); foreach (var c in go.Components.ToArray()) if (c is not Transform) Destroy(c); Scene.Live.Remove(go); }
             else if (o is Component c) { c.gameObject.Components.Remove(c); if (c is Transform) return; }
             o.WasCollected = true;
         }

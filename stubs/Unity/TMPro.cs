@@ -19,6 +19,8 @@ namespace TMPro
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.Left;
         public TMP_FontAsset font { get; set; } = new();
         public RectTransform rectTransform => transform as RectTransform;
+        // A text always stands on a RectTransform.
+        internal override void Started() { if (transform is not RectTransform) gameObject.AddComponent<RectTransform>(); }
         // Measured as a fixed-width face: half the size a character, the size a line; rich-text
         // tags take no room.
         public Vector2 GetPreferredValues(string s)
