@@ -8,7 +8,7 @@ public class StartTests
 {
     static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
 
-    public static string Host(string config, string level = null)
+    public static string Play(string config, string level = null)
     {
         var run = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
         run.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Host.dll"));
@@ -21,11 +21,22 @@ public class StartTests
         return output;
     }
 
+    /// <summary>A level file of the host's format, written for one test.</summary>
+    public static string Level(string text)
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "test.level");
+        File.WriteAllText(path, text);
+        return path;
+    }
+
+    /// <summary>One area of 12 m by 12 m and its local player: enough for a minimap.</summary>
+    public const string Room = "zone 1\narea 1 A 0 0 0 12 12\nplayer Ann local 1 0.3 0.3 2 0 2\n";
+
     [Fact]
     public void FirstStartWritesEveryKeyAndSaysSo()
     {
         var config = Directory.CreateTempSubdirectory().FullName;
-        var lines = Host(config);
+        var lines = Play(config);
 
         var file = File.ReadAllText(Path.Combine(config, "3DMap.cfg"));
         foreach (var key in new[] { "[Minimap]", "[Map]", "Show = true", "Reveal = Explored", "Corner = MidRight", "Size = 100", "Range = 32", "Replace the game map = true", "# Acceptable value range: From 40 to 250" })
@@ -38,7 +49,7 @@ public class StartTests
     [Fact]
     public void TheSampleLevelIsPlayedThroughTheGamesCalls()
     {
-        var lines = Host(Directory.CreateTempSubdirectory().FullName, "sample.level");
+        var lines = Play(Directory.CreateTempSubdirectory().FullName, "sample.level");
 
         Assert.Contains("level mesh: the game's navmesh taken: 266 vertices, 408 triangles", lines);
         Assert.Contains("things: 10 things (2 Door, 1 Locker, 1 Box, 2 Terminal, 1 Ladder, 1 Disinfection, 1 Generator, 1 BulkheadDc)", lines);

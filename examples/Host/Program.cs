@@ -31,7 +31,7 @@ public static class Program
     static bool _open;
     static readonly Dictionary<PlayerAgent, Vector3> Walks = new();
     static readonly Dictionary<string, (Vector2 Pos, bool Draw)> Teammates = new();
-    static readonly List<string> Said = new();
+    static readonly System.Diagnostics.Stopwatch Clock = System.Diagnostics.Stopwatch.StartNew();
 
     public static int Main(string[] args)
     {
@@ -197,6 +197,10 @@ public static class Program
     /// render, and the map page's calls while it is open.</summary>
     public static void Frame()
     {
+        // Paced as the game's frames are, so the plug-in's own thread gets the time a frame gives it.
+        var due = TimeSpan.FromSeconds(Time.frameCount / 60.0) - Clock.Elapsed;
+        if (due > TimeSpan.Zero) System.Threading.Thread.Sleep(due);
+        Graphics.Executed.Clear();
         Time.frameCount++;
         Time.unscaledDeltaTime = 1f / 60;
         Time.unscaledTime += Time.unscaledDeltaTime;
@@ -239,7 +243,6 @@ public static class Program
             var parts = draws.GroupBy(c => $"{c.Mesh.name}#{c.SubMesh}").Select(g => $"{g.Key} x{g.Count()}");
             Console.WriteLine($"  buffer '{cmd.name}': {draws.Count} draws: {string.Join(", ", parts)}");
         }
-        Graphics.Executed.Clear();
         foreach (var window in why.Contains("rows") || why == "the end" ? _settings.m_allSettingsWindows : new())
             foreach (var row in window.Rows)
             {
