@@ -151,11 +151,15 @@ public static class Program
                 _page.m_interactionState = w.Length > 3 && w[3] == "draw" ? CM_PageMap.InteractionState.DrawPixels : CM_PageMap.InteractionState.None;
                 break;
             case "teammate": Teammates[w[1]] = (new Vector2(F(w[2]), F(w[3])), w.Length > 4 && w[4] == "draw"); break;
-            case "row":
-                _settings.ToggleValue((eCellSettingID)int.Parse(w[1]));
-                foreach (var row in _settings.GetComponentsInChildren<CM_SettingsToggleButton>(true))
-                    if (row.m_value != (row.m_value = _settings.GetToggleValue(row.m_settingId))) row.OnValueUpdate();
+            case "row": // the row pressed: the game sets its value and redraws it
+            {
+                var id = (eCellSettingID)int.Parse(w[1]);
+                var row = _settings.GetComponentsInChildren<CM_SettingsToggleButton>(true).First(b => b.m_settingId == id);
+                row.m_value = _settings.ToggleValue(id);
+                row.OnValueUpdate();
                 break;
+            }
+            case "texts": Localization.Text.UpdateAllTexts(); break;
             case "ping":
                 var state = GuiManager.Current.m_playerPings[int.Parse(w[1])].m_stateReplicator;
                 state.State = w[2] == "off" ? state.State with { status = eNavMarkerStatus.Hidden }
@@ -243,12 +247,15 @@ public static class Program
             var parts = draws.GroupBy(c => $"{c.Mesh.name}#{c.SubMesh}").Select(g => $"{g.Key} x{g.Count()}");
             Console.WriteLine($"  buffer '{cmd.name}': {draws.Count} draws: {string.Join(", ", parts)}");
         }
-        foreach (var window in why.Contains("rows") || why == "the end" ? _settings.m_allSettingsWindows : new())
+        var tabs = why.Contains("rows") || why == "the end";
+        foreach (var tab in tabs ? _settings.GetComponentsInChildren<CM_Item>(true).Where(i => i.GetType() == typeof(CM_Item)) : new CM_Item[0])
+            Console.WriteLine($"  tab '{tab.Text}', its text coloured {tab.GetComponentInChildren<TextMeshPro>().color}, sprites {tab.m_spriteColorOrg}");
+        foreach (var window in tabs ? _settings.m_allSettingsWindows : new())
             foreach (var row in window.Rows)
             {
                 CellSettingGlobals.TryGetLocalizedSettingsTooltip(row.Id, out var tip);
                 var toggle = window.GetComponentsInChildren<CM_SettingsToggleButton>(true).FirstOrDefault(b => b.m_settingId == row.Id);
-                Console.WriteLine($"  row {(int)row.Id} in '{window.Text}': '{CellSettingGlobals.GetLocalizedSettingTitle(row.Id)}'{(toggle != null ? $" = {toggle.m_value}" : "")}{(tip != null ? $" ({tip})" : "")}");
+                Console.WriteLine($"  row {(int)row.Id} in '{window.Text}': '{CellSettingGlobals.GetLocalizedSettingTitle(row.Id)}'{(toggle != null ? $" = {toggle.m_value} (drawn {toggle.Redrawn} times)" : "")}{(tip != null ? $" ({tip})" : "")}");
             }
         Console.WriteLine($"  map page {(_open ? "open" : "closed")}: holder {(_page.m_mapHolder.activeSelf ? "on" : "off")}, legend {(_page.m_mapLegend.activeSelf ? "on" : "off")}, " +
                           $"mover at {_page.m_mapMover.transform.localPosition}, the game's pixels drawn {_page.PixelsDrawn} times");

@@ -22,10 +22,13 @@ namespace Localization
 {
     public static class Text
     {
-        /// <summary>how many times the texts were put again.</summary>
-        public static int Updates;
+        /// <summary>the items named by one of the game's text ids, put again with each update.</summary>
+        public static readonly List<(CellMenu.CM_Item Item, uint Id)> ById = new();
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static void UpdateAllTexts() => Updates++;
+        public static void UpdateAllTexts()
+        {
+            foreach (var (item, id) in ById) if (item != null) item.SetText($"game text {id}");
+        }
     }
 }
 
@@ -91,6 +94,7 @@ namespace CellMenu
             new GameObject("text").AddComponent<TMPro.TextMeshPro>().transform.SetParent(button.transform, false);
             button.transform.SetParent(transform, false);
             button.SetText(subMenuId.ToString());
+            if (isCustom) Localization.Text.ById.Add((button, textId));
             var window = new GameObject("window " + subMenuId).AddComponent<CM_ScrollWindow>();
             window.transform.SetParent(transform, false);
             window.SetText(subMenuId.ToString());
