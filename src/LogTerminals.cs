@@ -75,7 +75,7 @@ internal static class LogTerminals
         {
             // If the plugin is not loaded, both delegates stay null and no terminal is ever
             // marked.
-            if (!IL2CPPChainloader.Instance.Plugins.TryGetValue("mirr.LogTracker", out var info)) return;
+            if (!IL2CPPChainloader.Instance.Plugins.TryGetValue("melravel.LogTracker", out var info)) return;
 
             var api = Type.GetType("LogTracker.Api, LogTracker");
             var asked = api?.GetMethod("OnMap", new[] { typeof(uint) });

@@ -275,6 +275,7 @@ internal static class Things
                 }
 
                 t.Big = t.Secure != null;
+                Needs(t);
                 if (t.Name.Length == 0 && t.Secure != null)
                     t.Name = Clean(t.Secure.m_terminalItem?.TerminalItemKey);
             }
@@ -307,6 +308,21 @@ internal static class Things
             if (Sampled[(int)kind]++ < 2)
                 samples.Add($"{kind} '{t.Name}' id {t.Id} at {t.Pos.x:0},{t.Pos.y:0.0},{t.Pos.z:0} areas {t.AreaA}/{t.AreaB}{(kind == Kind.Door ? " " + (t.Weak != null ? "weak" : t.Secure != null ? "security" : "no door found") : "")}");
         }
+    }
+
+    // What a shut door needs, read from its locks: its key, the generator powering it, its bulkhead
+    // controller, a lock with no key, its alarm and whether that is loud. An open door needs nothing.
+    private static void Needs(Thing t)
+    {
+        var l = t.Weak != null ? t.Weak.m_locks : t.Secure != null ? t.Secure.m_locks : null;
+        var shut = l != null && !t.Open && !t.Gone;
+        static string Named(string s) => string.IsNullOrEmpty(s) ? null : Clean(s);
+        t.KeyName = shut ? Named(l.m_keyItem) : null;
+        t.PowerName = shut ? Named(l.m_powerGenerator) : null;
+        t.DcName = shut ? Named(l.m_bulkheadDC) : null;
+        t.AlarmName = shut ? Named(l.m_alarm) : null;
+        t.NoKey = shut && l.m_noKey;
+        t.AlarmLoud = shut && l.m_alarmLoud;
     }
 
     // "The <b>Bulkhead</b> keys" to "The Bulkhead keys": rich text tags taken out.
@@ -431,9 +447,10 @@ internal static class Things
                 {
                     t.Open = own == eDoorStatus.Open || own == eDoorStatus.Opening;
                     t.Gone = own == eDoorStatus.DestroyedOpen;
-                    t.Locked = own == eDoorStatus.Closed || own == eDoorStatus.ErrorLocked || own == eDoorStatus.PowerOffLocked
+                    t.Locked = own == eDoorStatus.ErrorLocked || own == eDoorStatus.PowerOffLocked
                                || own == eDoorStatus.BulkheadLocked || own == eDoorStatus.BulkheadError;
                 }
+                Needs(t);
             }
         }
     }

@@ -28,8 +28,9 @@ public sealed class Level
     public readonly Dictionary<string, PlayerAgent> Players = new();
     public readonly List<(int Frame, string[] Words)> Script = new();
     public readonly List<GameObject> Made = new();
-    public readonly HashSet<string> Plugins = new();
+    public readonly Dictionary<string, GameObject> Items = new();
     public int Frames = 120;
+    public float Pings = 10;
     public MapDetails Map;
 
     private readonly Dictionary<int, LG_Zone> _zones = new();
@@ -68,7 +69,7 @@ public sealed class Level
         switch (w[0])
         {
             case "frames": Frames = int.Parse(w[1]); break;
-            case "plugin": Plugins.Add(w[1]); break;
+            case "plugin": break; // loaded by Program before the level
             case "zone":
             {
                 var zone = Make("zone " + w[1]).AddComponent<LG_Zone>();
@@ -92,22 +93,30 @@ public sealed class Level
                 Floors.Add(new Floor(a.Area, a.Node, F(w[3]), F(w[4]), F(w[5]), F(w[6]), F(w[7])));
                 break;
             }
-            case "door": // door <weak|security> <closed|open|locked> <x> <y> <z> <fx> <fz> [key|generator NAME]
+            case "door": // door <weak|security> <closed|open|locked> <x> <y> <z> <fx> <fz> [key|generator|bulkhead NAME | alarm NAME [loud] | nokey]
             {
                 var at = new Vector3(F(w[3]), F(w[4]), F(w[5]));
                 var go = Make("door", at);
-                var status = w[2] switch { "open" => eDoorStatus.Open, "locked" => w.Length > 9 && w[8] == "generator" ? eDoorStatus.ClosedWithPowerGenerator : eDoorStatus.ClosedWithKey, _ => eDoorStatus.Closed };
+                var need = w.Length > 8 ? w[8] : "";
+                var status = w[2] switch { "open" => eDoorStatus.Open, "locked" => need == "generator" ? eDoorStatus.PowerOffLocked : need == "bulkhead" ? eDoorStatus.BulkheadLocked : eDoorStatus.ErrorLocked, _ => eDoorStatus.Closed };
+                var locks = new LG_DoorLocks { m_noKey = need == "nokey", m_alarmLoud = w.Length > 10 && w[10] == "loud" };
+                var name = w.Length > 9 ? w[9] : null;
+                switch (need) { case "key": locks.m_keyItem = name; break; case "generator": locks.m_powerGenerator = name; break; case "bulkhead": locks.m_bulkheadDC = name; break; case "alarm": locks.m_alarm = name; break; }
                 if (w[1] == "security")
                 {
                     var door = go.AddComponent<LG_SecurityDoor>();
-                    door.LastStatus = status;
+                    (door.LastStatus, door.m_locks) = (status, locks);
                     door.m_terminalItem = go.AddComponent<LG_TerminalItem>();
                     door.m_terminalItem.TerminalItemKey = "SEC_DOOR_" + _ids;
                 }
-                else go.AddComponent<LG_WeakDoor>().LastStatus = status;
+                else
+                {
+                    var door = go.AddComponent<LG_WeakDoor>();
+                    (door.LastStatus, door.m_locks) = (status, locks);
+                }
                 var gui = w[2] switch { "open" => eCM_GuiObjectStatus.DoorOpen, "locked" => eCM_GuiObjectStatus.DoorClosedAndLocked, _ => eCM_GuiObjectStatus.DoorClosed };
                 var fwd = new Vector3(F(w[6]), 0, F(w[7]));
-                Thing("door", at, fwd, go, gui, w.Length > 9 ? w[9] : "");
+                Thing("door", at, fwd, go, gui, "");
                 // The two areas the door joins, a metre and a half either side, open to each other.
                 var (a, b) = (At(at - fwd.normalized * 1.5f), At(at + fwd.normalized * 1.5f));
                 if (a != null && b != null)
@@ -118,15 +127,26 @@ public sealed class Level
                 }
                 break;
             }
-            case "terminal": // terminal <name> <x> <y> <z> [log]
+            case "terminal": // terminal <name> <x> <y> <z> [log PLAYER]: a log there that player still needs, as LogTracker knows
             {
                 var go = Make(w[1], Pos(w, 2));
                 go.AddComponent<LG_ComputerTerminal>().PublicName = w[1];
                 Thing("terminal", Pos(w, 2), Vector3.forward, go, eCM_GuiObjectStatus.None, "");
+                if (w.Length > 6 && w[5] == "log") LogTracker.Api.Needed[_ids] = w[6];
                 break;
             }
-            case "locker": case "box": case "sign":
-                Thing(w[0], Pos(w, 1), Vector3.forward, Make(w[0], Pos(w, 1)), eCM_GuiObjectStatus.None, "");
+            case "item": // item <name> <x> <y> <z>: an item lying in the level, to be picked up
+            {
+                var go = Make(w[1], Pos(w, 2));
+                go.AddComponent<ItemInLevel>().PublicName = w[1];
+                go.AddComponent<Collider>();
+                go.AddComponent<LG_PickupItem_Sync>();
+                Items[w[1]] = go;
+                break;
+            }
+            case "pings": Pings = F(w[1]); break; // how long the game shows a ping, in seconds
+            case "locker": case "box": case "sign": // <kind> <x> <y> <z> [the status the game's map reports, e.g. Inactive once emptied]
+                Thing(w[0], Pos(w, 1), Vector3.forward, Make(w[0], Pos(w, 1)), w.Length > 4 ? Enum.Parse<eCM_GuiObjectStatus>(w[4]) : eCM_GuiObjectStatus.None, "");
                 break;
             case "generator": case "disinfection": case "bulkhead": // <kind> <name> <x> <y> <z>
             {

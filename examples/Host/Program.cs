@@ -44,7 +44,12 @@ public static class Program
     /// <summary>The plug-in loaded, the game's menus built, and the level (if any) played to its last frame.</summary>
     public static void Play(string levelFile)
     {
-        Load();
+        // The other plug-ins the level file names (PadAssist too where it has more than one local player) load first.
+        var lines = levelFile == null ? new() : File.ReadLines(levelFile).Select(l => l.Split('#')[0].Split(' ', StringSplitOptions.RemoveEmptyEntries)).Where(w => w.Length > 0).ToList();
+        if (lines.Count(w => w[0] == "player" && w[2] == "local") > 1) Load(typeof(PadAssist.Plugin));
+        foreach (var w in lines.Where(w => w[0] == "plugin"))
+            Load(w[1] switch { "CouchCoop" => typeof(CouchCoop.Plugin), "LogTracker" => typeof(LogTracker.Plugin), _ => throw new InvalidDataException($"level file: no plug-in {w[1]} the host can load") });
+        Load(typeof(Map3D.Plugin));
         Game();
         if (levelFile == null) { for (int i = 0; i < 60; i++) Frame(); return; }
         Start(levelFile);
@@ -61,14 +66,13 @@ public static class Program
         Console.WriteLine(File.ReadAllText(Path.Combine(Paths.ConfigPath, "3DMap.cfg")));
     }
 
-    /// <summary>The plug-in made and loaded as the chainloader does, and listed among the loaded ones.</summary>
-    public static Map3D.Plugin Load()
+    /// <summary>A plug-in made and loaded as the chainloader does, and listed among the loaded ones.</summary>
+    static void Load(Type type)
     {
-        var plugin = new Map3D.Plugin();
-        var meta = typeof(Map3D.Plugin).GetCustomAttribute<BepInPlugin>();
-        IL2CPPChainloader.Instance.Plugins[meta.GUID] = new PluginInfo { Metadata = meta, Instance = plugin, Location = typeof(Map3D.Plugin).Assembly.Location };
+        var plugin = (BasePlugin)Activator.CreateInstance(type);
+        var meta = type.GetCustomAttribute<BepInPlugin>();
+        IL2CPPChainloader.Instance.Plugins[meta.GUID] = new PluginInfo { Metadata = meta, Instance = plugin, Location = type.Assembly.Location };
         plugin.Load();
-        return plugin;
     }
 
     static T Child<T>(string name, Transform parent) where T : Component
@@ -123,7 +127,7 @@ public static class Program
         _levelPath = path;
         GameStateManager.CurrentStateName = eGameStateName.Generating;
         Level = Level.Read(path);
-        foreach (var name in Level.Plugins) Console.WriteLine($"--- plug-in {name} is not one the host can load yet");
+        GuiManager.Current.m_playerPingAutoHideDelay = Level.Pings;
         Level.Map.Extract();
         GameStateManager.CurrentStateName = eGameStateName.InLevel;
         FocusStateManager.CurrentState = eFocusState.FPS;
@@ -160,6 +164,7 @@ public static class Program
                 break;
             }
             case "texts": Localization.Text.UpdateAllTexts(); break;
+            case "pickup": Level.Items[w[1]].GetComponent<LG_PickupItem_Sync>().State.status = ePickupItemStatus.PickedUp; break;
             case "ping":
                 var state = GuiManager.Current.m_playerPings[int.Parse(w[1])].m_stateReplicator;
                 state.State = w[2] == "off" ? state.State with { status = eNavMarkerStatus.Hidden }
@@ -221,6 +226,9 @@ public static class Program
         foreach (var step in new[] { "Update", "LateUpdate" })
             foreach (var c in UnityEngine.Scene.Live.ToArray().Where(g => g.activeInHierarchy).SelectMany(g => g.GetComponents<MonoBehaviour>()))
                 if (c.enabled) c.GetType().GetMethod(step, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes)?.Invoke(c, null);
+        // CouchCoop draws the page in a part for each local player.
+        if (_open && Level != null && IL2CPPChainloader.Instance.Plugins.ContainsKey("melravel.CouchCoop"))
+            for (int n = 1; n <= Level.Players.Values.Count(a => a.Owner.IsLocal); n++) CouchCoop.MapPart.BeforeDraw(n);
         _ui?.RenderUI();
         if (_open && _page != null)
         {
@@ -246,6 +254,9 @@ public static class Program
             var draws = cmd.Commands.Where(c => c.Kind == "draw").ToList();
             var parts = draws.GroupBy(c => $"{c.Mesh.name}#{c.SubMesh}").Select(g => $"{g.Key} x{g.Count()}");
             Console.WriteLine($"  buffer '{cmd.name}': {draws.Count} draws: {string.Join(", ", parts)}");
+            if (why.Contains("draws")) // each thing's draw: its mesh, place and colour
+                foreach (var d in draws.Where(d => !d.Mesh.name.EndsWith("level")))
+                    Console.WriteLine($"    {d.Mesh.name} at ({d.Matrix.m03:0.#}, {d.Matrix.m13:0.#}, {d.Matrix.m23:0.#}) {d.Colour}");
         }
         var tabs = why.Contains("rows") || why == "the end";
         foreach (var tab in tabs ? _settings.GetComponentsInChildren<CM_Item>(true).Where(i => i.GetType() == typeof(CM_Item)) : new CM_Item[0])

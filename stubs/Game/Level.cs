@@ -68,7 +68,7 @@ namespace LevelGeneration
 
     public enum eDoorStatus
     {
-        None, Closed, Open, Opening, Closing, Destroyed, DestroyedOpen, NotDestroyed, ErrorLocked, PowerOffLocked, BulkheadLocked, BulkheadError, ClosedWithKey, ClosedWithPowerGenerator, ClosedWithBulkheadDC, ClosedWithAlarm, Unlocked
+        None, Closed, Open, Opening, Closing, Destroyed, DestroyedOpen, NotDestroyed, ErrorLocked, PowerOffLocked, BulkheadLocked, BulkheadError
     }
 
     public sealed class LG_TerminalItem : MonoBehaviour
@@ -76,14 +76,24 @@ namespace LevelGeneration
         public string TerminalItemKey = "";
     }
 
+    /// <summary>what keeps a door shut until it is met: its key, the generator powering it, its bulkhead
+    /// controller, a lock with no key, the alarm opening it sets off and whether that alarm is loud.</summary>
+    public sealed class LG_DoorLocks : Il2CppSystem.Object
+    {
+        public string m_keyItem, m_powerGenerator, m_bulkheadDC, m_alarm;
+        public bool m_noKey, m_alarmLoud;
+    }
+
     public sealed class LG_WeakDoor : MonoBehaviour
     {
         public eDoorStatus LastStatus;
+        public LG_DoorLocks m_locks = new();
     }
 
     public sealed class LG_SecurityDoor : MonoBehaviour
     {
         public eDoorStatus LastStatus;
+        public LG_DoorLocks m_locks = new();
         public LG_TerminalItem m_terminalItem;
     }
 
