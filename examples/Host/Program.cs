@@ -143,6 +143,7 @@ public static class Program
         switch (w[0])
         {
             case "walk": Walks[Level.Players[w[1]]] = new Vector3(F(w[2]), F(w[3]), F(w[4])); break;
+            case "down": Level.Players[w[1]].Alive = false; break;
             case "key": Input.Down.Add(Enum.Parse<KeyCode>(w[1])); break;
             case "chat": PlayerChatManager.InChatMode = w[1] == "on"; break;
             case "map":
@@ -249,6 +250,8 @@ public static class Program
         foreach (var t in UnityEngine.Object.FindObjectsOfType<TMP_Text>())
             if (Ours(t.transform) && t.text.Length > 0)
                 Console.WriteLine($"  text '{t.text.Replace("\n", " / ")}' at {t.transform.localPosition} under '{t.transform.parent?.parent?.name}'");
+        foreach (var rt in UnityEngine.Object.FindObjectsOfType<RectTransform>().Where(r => r.name == "3DMap minimap"))
+            Console.WriteLine($"  minimap on '{rt.parent.name}': corner {rt.pivot}, at {rt.anchoredPosition}, {rt.sizeDelta} scaled {rt.localScale.x:0.##}");
         foreach (var cmd in Graphics.Executed.Distinct())
         {
             var draws = cmd.Commands.Where(c => c.Kind == "draw").ToList();
