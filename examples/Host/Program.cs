@@ -31,6 +31,8 @@ public static class Program
     static bool _open;
     static readonly Dictionary<PlayerAgent, Vector3> Walks = new();
     static readonly Dictionary<string, (Vector2 Pos, bool Draw)> Teammates = new();
+    static readonly List<string> Parts = new();
+    static readonly Dictionary<int, Vector3> Movers = new();
     static readonly System.Diagnostics.Stopwatch Clock = System.Diagnostics.Stopwatch.StartNew();
 
     public static int Main(string[] args)
@@ -227,9 +229,26 @@ public static class Program
         foreach (var step in new[] { "Update", "LateUpdate" })
             foreach (var c in UnityEngine.Scene.Live.ToArray().Where(g => g.activeInHierarchy).SelectMany(g => g.GetComponents<MonoBehaviour>()))
                 if (c.enabled) c.GetType().GetMethod(step, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes)?.Invoke(c, null);
-        // CouchCoop draws the page in a part for each local player.
+        // CouchCoop draws the page in a part for each local player, that player the game's local one meanwhile.
+        Parts.Clear();
         if (_open && Level != null && IL2CPPChainloader.Instance.Plugins.ContainsKey("melravel.CouchCoop"))
-            for (int n = 1; n <= Level.Players.Values.Count(a => a.Owner.IsLocal); n++) CouchCoop.MapPart.BeforeDraw(n);
+        {
+            var me = PlayerManager.Local;
+            var locals = Level.Players.Values.Where(a => a.Owner.IsLocal).ToList();
+            for (int n = 1; n <= locals.Count; n++)
+            {
+                // Each part has its own place on the map.
+                var mover = _page.m_mapMover.transform;
+                mover.localPosition = Movers.GetValueOrDefault(n, mover.localPosition);
+                PlayerManager.Local = locals[n - 1];
+                _page.Update();
+                CouchCoop.MapPart.BeforeDraw(n);
+                Movers[n] = mover.localPosition;
+                var texts = UnityEngine.Object.FindObjectsOfType<TMP_Text>().Where(t => t.transform.parent?.parent?.name == "3DMap map" && t.text.Length > 0);
+                Parts.Add($"map part {n} ({locals[n - 1].Owner.NickName}): {string.Join(", ", texts.Select(t => $"'{t.text}' at {t.transform.localPosition}"))}");
+            }
+            PlayerManager.Local = me;
+        }
         _ui?.RenderUI();
         if (_open && _page != null)
         {
@@ -273,6 +292,7 @@ public static class Program
             }
         Console.WriteLine($"  map page {(_open ? "open" : "closed")}: holder {(_page.m_mapHolder.activeSelf ? "on" : "off")}, legend {(_page.m_mapLegend.activeSelf ? "on" : "off")}, " +
                           $"mover at {_page.m_mapMover.transform.localPosition}, the game's pixels drawn {_page.PixelsDrawn} times");
+        foreach (var part in Parts) Console.WriteLine("  " + part);
         var me = PlayerManager.Local;
         if (me != null && me.Sync.Sent.Count > 0)
             Console.WriteLine($"  map interactions sent: {me.Sync.Sent.Count}, last {me.Sync.Sent[^1]}");
