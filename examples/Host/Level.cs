@@ -31,6 +31,7 @@ public sealed class Level
     public readonly Dictionary<string, GameObject> Items = new();
     public int Frames = 120;
     public float Pings = 10;
+    public int Dots = 500;
     public MapDetails Map;
 
     private readonly Dictionary<int, LG_Zone> _zones = new();
@@ -145,6 +146,7 @@ public sealed class Level
                 break;
             }
             case "pings": Pings = F(w[1]); break; // how long the game shows a ping, in seconds
+            case "dots": Dots = int.Parse(w[1]); break; // how many dots a line on the game's map holds
             case "locker": case "box": case "sign": // <kind> <x> <y> <z> [the status the game's map reports, e.g. Inactive once emptied]
                 Thing(w[0], Pos(w, 1), Vector3.forward, Make(w[0], Pos(w, 1)), w.Length > 4 ? Enum.Parse<eCM_GuiObjectStatus>(w[4]) : eCM_GuiObjectStatus.None, "");
                 break;

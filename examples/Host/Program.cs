@@ -32,6 +32,7 @@ public static class Program
     static readonly Dictionary<PlayerAgent, Vector3> Walks = new();
     static readonly Dictionary<string, (Vector2 Pos, bool Draw)> Teammates = new();
     static readonly List<string> Parts = new();
+    static int _sentPrinted;
     static readonly Dictionary<int, Vector3> Movers = new();
     static readonly System.Diagnostics.Stopwatch Clock = System.Diagnostics.Stopwatch.StartNew();
 
@@ -130,6 +131,7 @@ public static class Program
         GameStateManager.CurrentStateName = eGameStateName.Generating;
         Level = Level.Read(path);
         GuiManager.Current.m_playerPingAutoHideDelay = Level.Pings;
+        _page.m_drawPixelBufferSize = Level.Dots;
         Level.Map.Extract();
         GameStateManager.CurrentStateName = eGameStateName.InLevel;
         FocusStateManager.CurrentState = eFocusState.FPS;
@@ -295,7 +297,11 @@ public static class Program
         foreach (var part in Parts) Console.WriteLine("  " + part);
         var me = PlayerManager.Local;
         if (me != null && me.Sync.Sent.Count > 0)
-            Console.WriteLine($"  map interactions sent: {me.Sync.Sent.Count}, last {me.Sync.Sent[^1]}");
+        {
+            var drawing = me.Sync.Sent.Skip(_sentPrinted).Where(s => s.Drawing).Select(s => s.Pos).Distinct().ToList();
+            Console.WriteLine($"  map interactions sent: {me.Sync.Sent.Count}, last {me.Sync.Sent[^1]}{(drawing.Count > 0 ? $"; drawing at {string.Join(", ", drawing)}" : "")}");
+            _sentPrinted = me.Sync.Sent.Count;
+        }
     }
 
     static bool Ours(Transform t)
