@@ -273,6 +273,9 @@ public static class Program
                 Console.WriteLine($"  text '{t.text.Replace("\n", " / ")}' at {t.transform.localPosition} under '{t.transform.parent?.parent?.name}'");
         foreach (var rt in UnityEngine.Object.FindObjectsOfType<RectTransform>().Where(r => r.name == "3DMap minimap"))
             Console.WriteLine($"  minimap on '{rt.parent.name}': corner {rt.pivot}, at {rt.anchoredPosition}, {rt.sizeDelta} scaled {rt.localScale.x:0.##}");
+        foreach (var mesh in Graphics.Executed.SelectMany(c => c.Commands).Select(c => c.Mesh).Where(m => m != null && m.name.EndsWith("level")).Distinct())
+            Console.WriteLine($"  mesh '{mesh.name}': {mesh.vertexCount} vertices in {mesh.colors32.Distinct().Count()} colours; triangles by part: " +
+                              string.Join(", ", Enumerable.Range(0, mesh.subMeshCount).Select(i => $"{i} {mesh.GetIndices(i).Length / 3}")));
         foreach (var cmd in Graphics.Executed.Distinct())
         {
             var draws = cmd.Commands.Where(c => c.Kind == "draw").ToList();
