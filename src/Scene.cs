@@ -165,9 +165,9 @@ internal static class Scene
         // Slab falls back to the Ghost material when there is no hatch material, so the flat slab
         // colour is used then.
         Slab(cmd, props, mesh, LevelMesh.Sub.FloorExplored, strips != null ? StripesFull : SlabFull, strips);
-        // None shows only explored floor, any other setting adds the next areas, and Whole also
+        // Explored (and None) show only explored floor, Next adds the next areas, and Whole also
         // adds the rest.
-        if (reveal != Reveal.None)
+        if (reveal is Reveal.Next or Reveal.Whole)
         {
             Slab(cmd, props, mesh, LevelMesh.Sub.FloorNext, strips != null ? StripesNext : SlabNext, strips);
         }
@@ -185,7 +185,7 @@ internal static class Scene
         // The solid floors and walls use cam.Proj, while the slabs and ghost passes use cam.Above.
         cmd.SetViewProjectionMatrices(cam.View, cam.Proj);
         Ground(cmd, props, mesh, LevelMesh.Sub.FloorExplored, LevelMesh.Sub.WallExplored, Full, Gpu.Solid);
-        if (reveal != Reveal.None)
+        if (reveal is Reveal.Next or Reveal.Whole)
         {
             Ground(cmd, props, mesh, LevelMesh.Sub.FloorNext, LevelMesh.Sub.WallNext, NextShade, Gpu.Solid);
         }
@@ -213,7 +213,7 @@ internal static class Scene
         // material, followed by the Over pass of things.
         cmd.SetViewProjectionMatrices(cam.View, cam.Above);
         Ground(cmd, props, mesh, LevelMesh.Sub.FloorExplored, LevelMesh.Sub.WallExplored, FullFloorOver, FullWallOver, Gpu.Ghost);
-        if (reveal != Reveal.None)
+        if (reveal is Reveal.Next or Reveal.Whole)
         {
             Ground(cmd, props, mesh, LevelMesh.Sub.FloorNext, LevelMesh.Sub.WallNext, NextFloorOver, NextWallOver, Gpu.Ghost);
         }
