@@ -6,7 +6,6 @@ using static StartTests;
 // BigMap.cs through the host's map page, with and without CouchCoop.
 public class BigMapTests
 {
-    static string Between(string lines, string from, string to) => lines[lines.IndexOf(from)..lines.IndexOf(to)];
     static int Pixels(string print) => int.Parse(Regex.Match(print, @"the game's pixels drawn (\d+) times").Groups[1].Value);
 
     [Fact]

@@ -16,7 +16,6 @@ public class DrawingTests
 
         """;
 
-    static string Between(string lines, string from, string to) => lines[lines.IndexOf(from)..lines.IndexOf(to)];
 
     [Fact]
     public void ASketchIsSentAsPointsOnTheFloorDrawnAndFades()

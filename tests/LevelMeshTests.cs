@@ -21,7 +21,6 @@ public class LevelMeshTests
 
         """;
 
-    static string Between(string lines, string from, string to) => lines[lines.IndexOf(from)..lines.IndexOf(to)];
 
     [Fact]
     public void TheNavmeshBecomesTheMapsPartsRegroupedAsAreasAreExplored()

@@ -5,7 +5,6 @@ using static StartTests;
 // Explored.cs and Settings.Reveal and Inaccessible through the host: the parts of the level mesh each draws.
 public class RevealTests
 {
-    static string Between(string lines, string from, string to) => lines[lines.IndexOf(from)..lines.IndexOf(to)];
 
     [Fact]
     public void EachRevealAndInaccessibleDrawTheirOwnParts()

@@ -6,7 +6,6 @@ using static StartTests;
 // SettingsMenu.cs and VelbeTec/ModsTab.cs through the host's settings page.
 public class SettingsMenuTests
 {
-    static string Between(string lines, string from, string to) => lines[lines.IndexOf(from)..lines.IndexOf(to)];
 
     [Fact]
     public void TheModsTabFollowsGamepadMappingTintedAndNamedAgainAfterTexts()

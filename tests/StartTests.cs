@@ -21,6 +21,9 @@ public class StartTests
         return output;
     }
 
+    /// <summary>The printout from the first line holding one text to the first holding the other.</summary>
+    public static string Between(string lines, string from, string to) => lines[lines.IndexOf(from)..lines.IndexOf(to)];
+
     /// <summary>A level file of the host's format, written for one test.</summary>
     public static string Level(string text)
     {

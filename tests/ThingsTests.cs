@@ -45,7 +45,6 @@ public class ThingsTests
 
         """;
 
-    static string Between(string lines, string from, string to) => lines[lines.IndexOf(from)..lines.IndexOf(to)];
 
     [Fact]
     public void EachThingShowsInItsColourAndStateAndItsSettingHidesIt()
