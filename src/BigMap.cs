@@ -163,6 +163,8 @@ static partial class BigMap
         // The next opening of the page counts as a fresh open, and Showing returns false until a
         // new camera is kept.
         Opened.Forget();
+        // The game's map hidden under the picture is shown again, as Step does when the picture is dropped.
+        try { if (_replacing) GuiManager.MainMenuLayer?.PageMap?.m_mapHolder?.SetActive(true); } catch { }
         _replacing = false;
         _camFrame = -10;
         // The page is not needed when restoring, because the hidden legend was kept in _legend.

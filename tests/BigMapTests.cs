@@ -60,6 +60,17 @@ public class BigMapTests
     }
 
     [Fact]
+    public void TheGamesMapIsShownAgainInTheNextLevelAfterAReplacedOne()
+    {
+        var first = Level("zone 1\narea 1 A 0 0 0 20 12\nplayer Ann local 1 0.3 0.3 4 0 6\nframes 200\nat 60 map open\nat 90 map close\nat 100 end\n" +
+                          "at 101 edit Replace the game map = false\nat 110 load next.level\nat 180 map open\nat 195 print flat\n");
+        File.WriteAllText(Path.Combine(Path.GetDirectoryName(first)!, "next.level"), "zone 60\narea 60 A 0 0 0 12 12\nplayer Ann local 1 0.3 0.3 2 0 2\n");
+        var lines = Play(Directory.CreateTempSubdirectory().FullName, first);
+
+        Assert.Contains("map page open: holder on, legend on", lines[lines.IndexOf("frame 194 flat")..]);
+    }
+
+    [Fact]
     public void WithCouchCoopEachMapPartIsDrawnForItsOwnPlayer()
     {
         var lines = Play(Directory.CreateTempSubdirectory().FullName, Level("""
