@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using Xunit;
 using static StartTests;
 
@@ -76,12 +77,15 @@ public class SettingsTests
             at 66 key Equals
             at 66 key Minus
             at 67 key KeypadPlus
+            at 68 map open
+            at 69 key Equals
+            at 70 map close
             at 70 edit Range = 12
             at 150 key Equals
             """));
 
-        Assert.Contains("zoomed in: 26 m across\n[Info   :     3DMap] minimap: zoomed out: 32 m across\n[Info   :     3DMap] minimap: zoomed out: 40 m across\n" +
-                        "[Info   :     3DMap] minimap: zoomed in: 32 m across\n[Info   :     3DMap] minimap: zoomed in: 26 m across\n[Info   :     3DMap] settings read again", lines);
+        var zooms = lines.Split('\n').Where(l => l.Contains("minimap: zoomed")).Select(l => l[(l.IndexOf("zoomed") + 7)..]);
+        Assert.Equal(new[] { "in: 26 m across", "out: 32 m across", "out: 40 m across", "in: 32 m across", "in: 26 m across" }, zooms);
         Assert.Equal(1, lines.Split("settings read again").Length - 1);
         Assert.Contains("Range = 12", lines);
     }
