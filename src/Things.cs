@@ -275,7 +275,6 @@ internal static class Things
                 }
 
                 t.Big = t.Secure != null;
-                Needs(t);
                 if (t.Name.Length == 0 && t.Secure != null)
                     t.Name = Clean(t.Secure.m_terminalItem?.TerminalItemKey);
             }
