@@ -1,6 +1,6 @@
 // Stand-in for CouchCoop, another plug-in (the map page split into a part for each local player): just
 // the members 3DMap asks of it by name. The host calls BeforeDraw for each part as the page is drawn.
-using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using BepInEx;
 using BepInEx.Unity.IL2CPP;
 using Player;
@@ -15,10 +15,9 @@ public sealed class Plugin : BasePlugin
 
 public static class MapPart
 {
-    /// <summary>The parts drawn, in order, by player number.</summary>
-    public static readonly List<int> Drawn = new();
-
-    public static void BeforeDraw(int n) => Drawn.Add(n);
+    /// <summary>Part n is about to be drawn; 3DMap follows it with a postfix.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static void BeforeDraw(int n) { }
 
     /// <summary>Whether part n is a player of this machine.</summary>
     public static bool IsOwner(int n)

@@ -31,7 +31,11 @@ public static class Api
 
     public static int[] Numbers() => Enumerable.Range(1, Locals().Count).ToArray();
 
-    public static PlayerAgent AgentOf(int n) => n >= 1 && n <= Locals().Count ? Locals()[n - 1] : null;
+    public static PlayerAgent AgentOf(int n)
+    {
+        var locals = Locals();
+        return n >= 1 && n <= locals.Count ? locals[n - 1] : null;
+    }
 
     public static Transform HudOf(int n)
     {
