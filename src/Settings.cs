@@ -136,8 +136,9 @@ internal static class Settings
     public static void Zoom(bool closer)
     {
         // One step is 0.8 in or 1.25 out, rounded to whole metres: 32 becomes 26 in, or 40 out. At
-        // 12, zooming in stays 12; at 120, zooming out stays 120.
-        var range = MathF.Round(Math.Clamp(Range * (closer ? 0.8f : 1.25f), 12f, 120f));
+        // 12, zooming in stays 12; at 120, zooming out stays 120; a Range set past either end stays
+        // there rather than jumping back the other way.
+        var range = MathF.Round(Math.Clamp(Range * (closer ? 0.8f : 1.25f), MathF.Min(12f, Range), MathF.Max(120f, Range)));
         // An unchanged step writes nothing, so the file is not saved and Version does not go up at
         // either end.
         if (range == _range.Value) return;
