@@ -10,9 +10,6 @@
 namespace Map3D;
 
 using System.Collections.Generic;
-using System.Reflection;
-using Agents;
-using BepInEx.Logging;
 using CellMenu;
 using HarmonyLib;
 using Player;

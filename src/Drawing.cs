@@ -7,7 +7,6 @@
  * squares joined by segments, trimmed to the game's draw buffer length once that is known.
  */
 using System;
-using Gear;
 using HarmonyLib;
 using Player;
 using UnityEngine;

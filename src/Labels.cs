@@ -5,18 +5,10 @@
  * each label, the last text and size set and the text its plate was fitted to. Plates are quads
  * with one tinted material from Gpu, parented to their text so they move and hide with it.
  */
-using System;
 using System.Collections.Generic;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Core.Logging.Interpolation;
-using BepInEx.Unity.IL2CPP;
-using HarmonyLib;
-using Il2CppInterop.Runtime.Injection;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Rendering;
-using UnityEngine.UI;
 
 namespace Map3D;
 

@@ -6,10 +6,8 @@
  * false until Linked has been read. Any exception while asking drops both delegates for the rest
  * of the session.
  */
-using BepInEx;
 using BepInEx.Unity.IL2CPP;
 using System;
-using System.Reflection;
 using UnityEngine;
 
 namespace Map3D;

@@ -1,4 +1,3 @@
-using BepInEx.Logging;
 using Player;
 using System;
 using System.Collections.Generic;

@@ -10,9 +10,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using Agents;
 using Player;
-using SNetwork;
 using UnityEngine;
 using UnityEngine.Rendering;
 

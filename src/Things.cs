@@ -1,12 +1,8 @@
-using BepInEx.Logging;
 using System;
 using System.Collections.Generic;
-using System.Runtime.InteropServices;
 using System.Text;
 using CellMenu;
-using GameData;
 using LevelGeneration;
-using SNetwork;
 using UnityEngine;
 
 namespace Map3D;

@@ -69,9 +69,6 @@ namespace BepInEx.Unity.IL2CPP
     }
 }
 
-namespace BepInEx.Unity.IL2CPP.Utils { }
-namespace BepInEx.Core.Logging.Interpolation { }
-
 namespace BepInEx.Logging
 {
     public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32 }

@@ -1,7 +1,6 @@
 // Stand-in for the game's level side: zones, areas, course nodes and portals, doors, terminals and
 // other level objects, the map data the game's map is built from, and MapDetails, whose Extract and
 // OnLevelCleanup the plug-in patches. The example host fills them from its level file.
-using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;

@@ -1,6 +1,5 @@
 // Stand-in for the game's map data: the things its own map knows per zone and area, the icons it
 // keeps in sync, the players' ping slots, and the items lying in the level.
-using System.Collections.Generic;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
 

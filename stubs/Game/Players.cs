@@ -98,7 +98,3 @@ namespace Player
     }
 }
 
-namespace Gear { /// <summary>a piece of gear a player holds; named so the namespace exists.</summary>
-    public class ItemEquippable : MonoBehaviour { } }
-namespace GameData { /// <summary>the game's data blocks; named so the namespace exists.</summary>
-    public class GameDataBlockBase { } }

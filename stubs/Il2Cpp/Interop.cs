@@ -56,16 +56,6 @@ namespace Il2CppInterop.Runtime
     }
 }
 
-namespace Il2CppInterop.Runtime.Injection
-{
-    public static class ClassInjector
-    {
-        /// <summary>managed classes need no registering here.</summary>
-        public static void RegisterTypeInIl2Cpp<T>() { }
-        public static bool IsTypeRegisteredInIl2Cpp<T>() => true;
-    }
-}
-
 namespace Il2CppSystem
 {
     public class Object : Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase { }

@@ -50,21 +50,3 @@ namespace UnityEngine.AI
         public Transform endTransform { get; set; }
     }
 }
-
-namespace UnityEngine.UI
-{
-    /// <summary>the UI's drawn element, named here so the namespace exists.</summary>
-    public abstract class Graphic : MonoBehaviour { }
-}
-
-namespace BepInEx.Unity.IL2CPP.Utils
-{
-    /// <summary>coroutine helpers; the plug-in starts none.</summary>
-    public static class MonoBehaviourExtensions { }
-}
-
-namespace BepInEx.Core.Logging.Interpolation
-{
-    /// <summary>BepInEx's interpolated log handler; the plug-in logs plain strings.</summary>
-    public ref struct BepInExInfoLogInterpolatedStringHandler { }
-}
