@@ -70,6 +70,6 @@ internal struct Cam
     /// less the margin on each axis.
     /// </summary>
     public bool Shows(float x, float y, float margin) =>
-        Round ? x * x + y * y < (.76f - margin) * (.76f - margin)
+        Round ? x * x + y * y < (Gpu.RoundEdge - margin) * (Gpu.RoundEdge - margin)
               : MathF.Abs(x) < 1 - margin && MathF.Abs(y) < 1 - margin;
 }

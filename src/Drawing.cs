@@ -65,7 +65,7 @@ internal static class Drawing
     }
 
     // One pen per player slot.
-    private static readonly Pen?[] Pens = new Pen[8];
+    private static readonly Pen?[] Pens = new Pen[Slots];
 
     /// <summary>
     /// Returns null for a slot outside 0–7; a pen is created on first use, and its colour is
@@ -74,7 +74,7 @@ internal static class Drawing
     private static Pen? PenOf(SNetwork.SNet_Player player)
     {
         var slot = player.PlayerSlotIndex();
-        if (slot is < 0 or >= 8) return null;
+        if (slot is < 0 or >= Slots) return null;
 
         var pen = Pens[slot] ??= new Pen();
         pen.Colour = player.PlayerColor;

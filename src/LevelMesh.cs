@@ -980,7 +980,7 @@ internal static class LevelMesh
             // none.
             int at = _inIsland ? -1 : _grid.AreaAt(sx / n, sy / n, sz / n, count: true, reach: 2.5f);
             // Not found close by: asked again, further out.
-            if (at < 0 && !_inIsland) at = _grid.AreaAt(sx / n, sy / n, sz / n, count: false, reach: 7f);
+            if (at < 0 && !_inIsland) at = _grid.AreaAt(sx / n, sy / n, sz / n, count: false, reach: AreaGrid.Far);
             _pieces++;
             if (at < 0) _piecesNone++;
             else { MidX[at] += sx / n; MidY[at] += sy / n; MidZ[at] += sz / n; MidN[at]++; }
@@ -1322,7 +1322,7 @@ internal static class LevelMesh
                 int area = island ? -1 : _grid.AreaAt(mx, my, mz, true, 2.5f);
                 // The same two-step lookup as for floor pieces: near with lit cells first, then
                 // wider without.
-                if (area < 0 && !island) area = _grid.AreaAt(mx, my, mz, false, 7f);
+                if (area < 0 && !island) area = _grid.AreaAt(mx, my, mz, false, AreaGrid.Far);
                 if (open)
                 {
                     Seam(s, e, outX, outZ, area);

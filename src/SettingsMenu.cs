@@ -116,8 +116,7 @@ internal static class SettingsMenu
         [HarmonyPriority(Priority.High)]
         private static void Prefix(CellMenu.eSettingsSubMenuId subMenuId, Il2CppSystem.Collections.Generic.List<CellMenu.iSettingsFieldData>? settingsData)
         {
-            // 98000: the tab MELRAVEL'S MODS
-            if ((int)subMenuId != 98000 || settingsData == null) return;
+            if (subMenuId != VelbeTec.ModsTab.Id || settingsData == null) return;
             try
             {
                 // The same list can come here again, so finding Mini means the rows are already in
