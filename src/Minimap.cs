@@ -130,7 +130,7 @@ internal sealed partial class Minimap
         _rt = _root.AddComponent<RectTransform>();
         _rt.SetParent(hud, false);
         // The extra 34 units below the 400-unit disc hold the heading strip (LabelH).
-        _rt.sizeDelta = new Vector2(Width, Width + 34f);
+        _rt.sizeDelta = new Vector2(Width, Width + LabelH);
 
         var pictures = new GameObject("picture") { layer = layer };
         pictures.transform.SetParent(_root.transform, false);
@@ -159,10 +159,10 @@ internal sealed partial class Minimap
 
         _version = -1;                                                  // and laid out properly next frame
 
-        L_Made(hud, font, layer, sorting, order);
+        LogMade(hud, font, layer, sorting, order);
     }
 
-    private void L_Made(UnityEngine.Transform hud, TextMeshPro font, int layer, int sorting, int order) =>
+    private void LogMade(UnityEngine.Transform hud, TextMeshPro font, int layer, int sorting, int order) =>
         Plugin.L.LogInfo($"minimap: player {_n}'s made beside its HUD ('{hud.name}', {hud.GetComponent<RectTransform>()?.rect.size.ToString() ?? "?"}, layer {layer}), " +
                          $"texts like '{font.name}' (sorting layer {sorting}, order {order})");
 
@@ -207,10 +207,10 @@ internal sealed partial class Minimap
         _rt!.anchorMin = _rt.anchorMax = _rt.pivot = pivot;
 
         // 2 off the screen's own edge.
-        float x = pivot.x < .5f ? 2 : -2, y = Settings.Corner switch
+        float x = pivot.x < .5f ? Margin : -Margin, y = Settings.Corner switch
         {
             Corner.TopRight => -332,
-            Corner.BottomRight or Corner.BottomLeft => 2,
+            Corner.BottomRight or Corner.BottomLeft => Margin,
             Corner.MidRight => -150,
             _ => 0,                                     // centred already
         };

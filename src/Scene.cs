@@ -249,13 +249,13 @@ internal static class Scene
 
         Edges.Clear();
         var all = PlayerManager.PlayerAgentsInLevel;
-        var floor = viewer.DimensionIndex;
+        var dimension = viewer.DimensionIndex;
         for (var i = 0; all != null && i < all.Count; i++)
         {
             var a = all[i];
             // Skips the viewer, matched by native pointer, as well as agents with no owner and
             // anyone on another dimension.
-            if (a == null || a.Pointer == viewer.Pointer || a.Owner == null || a.DimensionIndex != floor)
+            if (a == null || a.Pointer == viewer.Pointer || a.Owner == null || a.DimensionIndex != dimension)
             {
                 continue;
             }
@@ -507,15 +507,15 @@ internal static class Scene
                     colour = t.Dim ? Emptied : t.KeyName != null ? KeyColour(t.KeyName) : t.Locked ? DoorLocked : t.Big ? DoorBig : DoorWeak;
                     var thickness = t.Big ? 4.2f : 2.3f;
                     // The door's depth grows with the mark size but never goes below 0.45.
-                    var reed = Math.Max(0.45f, mark * 0.4f);
-                    const float tall2 = 1.3f;
+                    var doorDepth = Math.Max(0.45f, mark * 0.4f);
+                    const float doorHeight = 1.3f;
                     // (Fwd.z, −Fwd.x) is the door's width axis, the same axis At uses for sx, so
                     // open doors split into posts along it.
                     var along = t.Fwd.z;
                     var across = -t.Fwd.x;
                     if (!t.Open)
                     {
-                        Body(cmd, props, At(t.Pos.x, y, t.Pos.z, t.Fwd, thickness, tall2, reed), colour, above, over);
+                        Body(cmd, props, At(t.Pos.x, y, t.Pos.z, t.Fwd, thickness, doorHeight, doorDepth), colour, above, over);
                     }
                     else
                     {
@@ -524,7 +524,7 @@ internal static class Scene
                         for (var side = -1; side <= 1; side += 2)
                         {
                             var roll = side * thickness * 0.41f;
-                            Body(cmd, props, At(t.Pos.x + (along * roll), y, t.Pos.z + (across * roll), t.Fwd, thickness * 0.18f, tall2, reed), colour, above, over);
+                            Body(cmd, props, At(t.Pos.x + (along * roll), y, t.Pos.z + (across * roll), t.Fwd, thickness * 0.18f, doorHeight, doorDepth), colour, above, over);
                         }
                     }
 
@@ -576,16 +576,16 @@ internal static class Scene
             // Generators and items are always labelled, and doors with requirements when doors are
             // shown. Under Everything, all other kinds are labelled except doors, lockers, boxes
             // and ladders.
-            var material = t.Kind is Things.Kind.Generator or Things.Kind.Item;
+            var alwaysLabelled = t.Kind is Things.Kind.Generator or Things.Kind.Item;
             var sealed_ = t.Kind == Things.Kind.Door && t.Needs != null && (o.Doors || t.Found);
-            if (!(material || sealed_) && !(everything && t.Kind is not (Things.Kind.Door or Things.Kind.Locker or Things.Kind.Box or Things.Kind.Ladder)))
+            if (!(alwaysLabelled || sealed_) && !(everything && t.Kind is not (Things.Kind.Door or Things.Kind.Locker or Things.Kind.Box or Things.Kind.Ladder)))
             {
                 continue;
             }
 
             // Marks are labelled 0.6 above their own height and bodies 1.6 above the floor;
             // off-screen points get no label.
-            var raise = xray ? XRayAlpha : 1.6f;
+            var raise = xray ? 0.6f : 1.6f;
             if (!cam.Project(new Vector3(t.Pos.x, (xray ? t.Pos.y : y) + raise, t.Pos.z), out var cx, out var cy) || !cam.Shows(cx, cy, cam.Round ? 0.08f : 0.02f))
             {
                 continue;
@@ -602,9 +602,9 @@ internal static class Scene
     {
         // The first match in table order wins, and the match is case-sensitive. A name containing
         // both "BLUE" and "RED" returns red, because RED comes first.
-        foreach (var (colour, shade) in Cards)
+        foreach (var (word, shade) in Cards)
         {
-            if (name.Contains(colour, StringComparison.Ordinal))
+            if (name.Contains(word, StringComparison.Ordinal))
             {
                 return shade;
             }

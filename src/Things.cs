@@ -369,7 +369,7 @@ internal static class Things
                 if (gui == null || gui.TryCast<CM_MapPlayerGUIItem>() != null)
                     continue;
                 var data = gui.m_data;
-                var nm = new Thing
+                var icon = new Thing
                 {
                     Kind = Kind.Ping,
                     Pos = obj.WorldPos,
@@ -378,11 +378,11 @@ internal static class Things
                     Status = obj.Status,
                     Name = Clean(data != null ? (data.HasLocatorID ? data.LocatorKey : data.name) : "")
                 };
-                nm.AreaA = AreaGrid.AreaNear(nm.Pos);
-                nm.Floor = nm.AreaA >= 0 && Math.Abs(AreaGrid.Found - nm.Pos.y) < 3.5f ? AreaGrid.Found : nm.Pos.y;
-                All.Add(nm);
-                ById[kv.Key] = nm;
-                Plugin.L.LogInfo($"things: a new icon on the game's map: '{nm.Name}' ({nm.Status}) at {nm.Pos.x:0},{nm.Pos.y:0.0},{nm.Pos.z:0}");
+                icon.AreaA = AreaGrid.AreaNear(icon.Pos);
+                icon.Floor = icon.AreaA >= 0 && Math.Abs(AreaGrid.Found - icon.Pos.y) < 3.5f ? AreaGrid.Found : icon.Pos.y;
+                All.Add(icon);
+                ById[kv.Key] = icon;
+                Plugin.L.LogInfo($"things: a new icon on the game's map: '{icon.Name}' ({icon.Status}) at {icon.Pos.x:0},{icon.Pos.y:0.0},{icon.Pos.z:0}");
             }
 
         var whole = Settings.Reveal == Reveal.Whole;
