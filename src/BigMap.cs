@@ -166,7 +166,7 @@ static partial class BigMap
         _camFrame = -10;
         // The page is not needed when restoring, because the hidden legend was kept in _legend.
         Legend(null, false);
-        try { if (_switch != null && !_switch.WasCollected && _switch != null) _switch.gameObject.SetActive(false); } catch { }
+        try { if (_switch != null && !_switch.WasCollected) _switch.gameObject.SetActive(false); } catch { }
         _said = 0;
         try { if (_root != null && !_root.WasCollected && _root.activeSelf) _root.SetActive(false); } catch { }
         if (_picture != null && !_picture.WasCollected)
@@ -413,8 +413,8 @@ static partial class BigMap
         foreach (var tag in Tags)
         {
             // Tag X and Y of ±1 land on the picture's edges at ±_w/2 and ±_h/2. Zones get size 20,
-            // default-kind tags 18 and the rest 14.
-            _labels.Put(tag.Text, tag.X * _w * 0.5f, tag.Y * _h * 0.5f, tag.Colour, tag.Kind == Tag.What.Zone ? 20f : tag.Kind == default ? 18f : 14f, tag.Kind != Tag.What.Zone);
+            // players 18 and the rest 14.
+            _labels.Put(tag.Text, tag.X * _w * 0.5f, tag.Y * _h * 0.5f, tag.Colour, tag.Kind == Tag.What.Zone ? 20f : tag.Kind == Tag.What.Player ? 18f : 14f, tag.Kind != Tag.What.Zone);
         }
         _labels.End();
         _last = $"{across:0} m across its height around {middle.x:0},{middle.z:0} (floor {floor:0.0}), {Tags.Count} texts";
@@ -485,7 +485,7 @@ static partial class BigMap
             {
                 // Returns when a legend is already held hidden, so the page's legend is not looked
                 // up again.
-                if (_legend != null && !_legend.WasCollected && _legend != null && !_legend.activeSelf) { return; }
+                if (_legend != null && !_legend.WasCollected && !_legend.activeSelf) { return; }
                 var l = page.m_mapLegend;
                 var go = l != null ? l.gameObject : null;
                 // A legend the game itself has hidden is never taken, so it is never shown again
