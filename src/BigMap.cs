@@ -15,7 +15,6 @@ using HarmonyLib;
 using Player;
 using UnityEngine;
 using UnityEngine.Rendering;
-using AccessTools = HarmonyLib.AccessTools;
 
 /// <summary>
 /// <para>The map screen's 3D map: in place of the game's flat map, a picture of the level drawn from above with a camera, with texts over it.</para>
