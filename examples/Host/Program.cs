@@ -17,7 +17,6 @@ using CellMenu;
 using Player;
 using TMPro;
 using UnityEngine;
-using UnityEngine.Rendering;
 
 namespace Host;
 
