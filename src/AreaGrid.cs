@@ -15,7 +15,7 @@ namespace Map3D;
 // The level's nodes, by where they are: which area, and the height of its floor under each place.
 internal sealed class AreaGrid {
     public const float Cell = 1f;       // a cell a metre across
-    private const float Reach = 2.5f;   // how far from a spot a node is looked for
+    public const float Reach = 2.5f;    // how far from a spot a node is looked for
     public const float Far = 7f;        // the wider reach, for a spot past its nodes
     private const float Below = 0.05f; // a node's spot is a little above its floor
     /// <summary>

@@ -978,7 +978,7 @@ internal static class LevelMesh
             for (int i = 0; i < n; i++) { sx += poly[i].x; sy += poly[i].y; sz += poly[i].z; }
             // The area is looked up at the average of the corners; pieces of left-out floor get
             // none.
-            int at = _inIsland ? -1 : _grid.AreaAt(sx / n, sy / n, sz / n, count: true, reach: 2.5f);
+            int at = _inIsland ? -1 : _grid.AreaAt(sx / n, sy / n, sz / n, count: true, reach: AreaGrid.Reach);
             // Not found close by: asked again, further out.
             if (at < 0 && !_inIsland) at = _grid.AreaAt(sx / n, sy / n, sz / n, count: false, reach: AreaGrid.Far);
             _pieces++;
@@ -1319,7 +1319,7 @@ internal static class LevelMesh
                 // the edge.
                 if (d > 0.0001f) { mx += dx / d * 0.35f; mz += dz / d * 0.35f; }
                 bool island = Island[tri];
-                int area = island ? -1 : _grid.AreaAt(mx, my, mz, true, 2.5f);
+                int area = island ? -1 : _grid.AreaAt(mx, my, mz, true, AreaGrid.Reach);
                 // The same two-step lookup as for floor pieces: near with lit cells first, then
                 // wider without.
                 if (area < 0 && !island) area = _grid.AreaAt(mx, my, mz, false, AreaGrid.Far);
